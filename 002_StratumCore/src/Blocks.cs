@@ -140,8 +140,8 @@ namespace Stratum.Core
             Slate = Rock("slate", "Slate", Tex.Slate, 2.2f, 1).Id;
             Basalt = Rock("basalt", "Basalt", Tex.Basalt, 3f, 1).Id;
             d = Add("dirt", "Dirt", Tex.Dirt); d.Hardness = 0.5f; d.Tool = Tool.Shovel; d.Sound = Sound.Dirt; Dirt = d.Id;
-            d = Add("grass", "Grass", Tex.Grass, Tex.GrassSide, Tex.Dirt); d.Hardness = 0.6f; d.Tool = Tool.Shovel; d.Sound = Sound.Grass; d.DropItem = "dirt"; Grass = d.Id;
-            d = Add("snowy_grass", "Snowy Grass", Tex.Snow, Tex.GrassSnowSide, Tex.Dirt); d.Hardness = 0.6f; d.Tool = Tool.Shovel; d.Sound = Sound.Snow; d.DropItem = "dirt"; SnowyGrass = d.Id;
+            d = Add("grass", "Grass", Tex.GrassTop, Tex.GrassSide, Tex.Dirt); d.Hardness = 0.6f; d.Tool = Tool.Shovel; d.Sound = Sound.Grass; d.DropItem = "dirt"; Grass = d.Id;
+            d = Add("snowy_grass", "Snowy Grass", Tex.Snow, Tex.SnowSide, Tex.Dirt); d.Hardness = 0.6f; d.Tool = Tool.Shovel; d.Sound = Sound.Snow; d.DropItem = "dirt"; SnowyGrass = d.Id;
             d = Add("sand", "Sand", Tex.Sand); d.Hardness = 0.5f; d.Tool = Tool.Shovel; d.Sound = Sound.Sand; Sand = d.Id;
             d = Add("gravel", "Gravel", Tex.Gravel); d.Hardness = 0.6f; d.Tool = Tool.Shovel; d.Sound = Sound.Sand; d.Bonus = "flint"; d.BonusChance = 0.1f; Gravel = d.Id;
             d = Add("sandstone", "Sandstone", Tex.SandstoneTop, Tex.SandstoneSide, Tex.SandstoneTop); d.Hardness = 0.8f; d.Tool = Tool.Pickaxe; d.TierNeeded = 1; Sandstone = d.Id;
@@ -149,15 +149,15 @@ namespace Stratum.Core
             d = Add("ice", "Ice", Tex.Ice); d.Hardness = 0.5f; d.Tool = Tool.Pickaxe; d.Opaque = false; d.Opacity = 2; d.Sound = Sound.Glass; d.DropItem = ""; Ice = d.Id;
             d = Add("water", "Water", Tex.Water); d.Shape = Shape.Liquid; d.Solid = false; d.Opaque = false; d.Opacity = 2; d.Hardness = -1; d.Replaceable = true; d.Creative = false; Water = d.Id;
             d = Add("clay", "Clay", Tex.Clay); d.Hardness = 0.6f; d.Tool = Tool.Shovel; d.Sound = Sound.Dirt; Clay = d.Id;
-            d = Add("oak_log", "Oak Log", Tex.OakRing, Tex.OakBark, Tex.OakRing); d.Hardness = 2f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; OakLog = d.Id;
+            d = Add("oak_log", "Oak Log", Tex.OakLogTop, Tex.OakLog, Tex.OakLogTop); d.Hardness = 2f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; OakLog = d.Id;
             OakLeaves = Leaves("oak_leaves", "Oak Leaves", Tex.OakLeaves).Id;
                 // This apple roll is kept; the farming section only adds Bonus2 on top of it.
                 Defs[OakLeaves].Bonus = "apple"; Defs[OakLeaves].BonusChance = 0.06f;
-            d = Add("birch_log", "Birch Log", Tex.BirchRing, Tex.BirchBark, Tex.BirchRing); d.Hardness = 2f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; BirchLog = d.Id;
+            d = Add("birch_log", "Birch Log", Tex.BirchLogTop, Tex.BirchLog, Tex.BirchLogTop); d.Hardness = 2f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; BirchLog = d.Id;
             BirchLeaves = Leaves("birch_leaves", "Birch Leaves", Tex.BirchLeaves).Id;
-            d = Add("pine_log", "Pine Log", Tex.PineRing, Tex.PineBark, Tex.PineRing); d.Hardness = 2f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; PineLog = d.Id;
+            d = Add("pine_log", "Pine Log", Tex.PineLogTop, Tex.PineLog, Tex.PineLogTop); d.Hardness = 2f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; PineLog = d.Id;
             PineNeedles = Leaves("pine_needles", "Pine Needles", Tex.PineNeedles).Id;
-            d = Add("cactus", "Cactus", Tex.CactusTop, Tex.Cactus, Tex.CactusTop); d.Hardness = 0.4f; d.Sound = Sound.Cloth; d.Opaque = false; d.Opacity = 1; d.Cutout = true; Cactus = d.Id;
+            d = Add("cactus", "Cactus", Tex.CactusTop, Tex.CactusSide, Tex.CactusTop); d.Hardness = 0.4f; d.Sound = Sound.Cloth; d.Opaque = false; d.Opacity = 1; d.Cutout = true; Cactus = d.Id;
             d = Add("oak_planks", "Oak Planks", Tex.OakPlanks); d.Hardness = 1.5f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; OakPlanks = d.Id;
             d = Add("birch_planks", "Birch Planks", Tex.BirchPlanks); d.Hardness = 1.5f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; BirchPlanks = d.Id;
             d = Add("pine_planks", "Pine Planks", Tex.PinePlanks); d.Hardness = 1.5f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; PinePlanks = d.Id;
@@ -189,7 +189,7 @@ namespace Stratum.Core
                 Defs[DeadBush].DropItem = "stick";
             Fern = Plant("fern", "Fern", Tex.Fern).Id;
                 Defs[Fern].DropItem = "";
-            d = Add("workbench", "Workbench", Tex.WorkbenchTop, Tex.WorkbenchSide, Tex.OakPlanks); d.Hardness = 2f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; Workbench = d.Id;
+            d = Add("workbench", "Workbench", Tex.BenchTop, Tex.BenchSide, Tex.OakPlanks); d.Hardness = 2f; d.Tool = Tool.Axe; d.Sound = Sound.Wood; Workbench = d.Id;
 
             // One id per facing; the first keeps the family key.
             byte famFurnace = 0;
@@ -247,7 +247,7 @@ namespace Stratum.Core
             {
                 d = Add(WoolColours[i] + "_wool",
                         char.ToUpper(WoolColours[i][0]) + WoolColours[i].Substring(1) + " Wool",
-                        (Tex)((int)Tex.WoolFrame + i));
+                        (Tex)((int)Tex.WoolWhite + i));
                 d.Hardness = 0.8f; d.Tool = Tool.Shears; d.Sound = Sound.Cloth; Wool[i] = d.Id;
             }
 
@@ -335,7 +335,7 @@ namespace Stratum.Core
                 dd.Shape = Shape.Boxes; dd.Solid = false; dd.Opaque = false; dd.Opacity = 0; dd.Cutout = true;
                 dd.Climb = true; dd.FlatIcon = true;
                 dd.Hardness = 0.4f; dd.Tool = Tool.Axe; dd.Sound = Sound.Wood;
-                dd.Top = dd.Bottom = dd.Side = Tex.LadderSide;
+                dd.Top = dd.Bottom = dd.Side = Tex.Ladder;
                 dd.Boxes = new[] { Box.Px(0, 0, 14, 16, 16, 16) };
             });
             // Posts connect to their neighbours, so the box lists are per adjacency
@@ -451,7 +451,7 @@ namespace Stratum.Core
             {
                 // Assumes Wheat0..Wheat3 are consecutive Tex values. The ids wheat_0..wheat_3 are
                 // also consecutive, so stage = id - Wheat.
-                d = Plant("wheat_" + st, "Wheat", Tex.Wheat0 + st);
+                d = Plant("wheat_" + st, "Wheat", (Tex)((int)Tex.Wheat0 + st));
                 d.Replaceable = false; d.Sway = st > 0; d.Grows = 1; d.Variant = st;
                 d.Creative = false; Palette.Remove(d.Id);
                 // Stages 0-2 drop a single seed. Stage 3 drops wheat, one certain seed, and a
@@ -475,7 +475,7 @@ namespace Stratum.Core
             d.Replaceable = false; d.Sway = false; d.Grows = 3;
             SugarCane = d.Id;
 
-            d = Add("hay_bale", "Hay Bale", Tex.HayTop, Tex.HayRing, Tex.HayTop);
+            d = Add("hay_bale", "Hay Bale", Tex.HayTop, Tex.HaySide, Tex.HayTop);
             d.Hardness = 0.5f; d.Sound = Sound.Grass;
             HayBale = d.Id;
 
@@ -521,7 +521,7 @@ namespace Stratum.Core
             foreach (bool draw in new[] { false, true })
             {
                 d = draw ? Twin("spark_wire_on", "Spark Wire", Tex.WireOn, Get(SparkWire))
-                         : Add("spark_wire", "Spark Wire", Tex.Wire);
+                         : Add("spark_wire", "Spark Wire", Tex.WireOff);
                 d.Shape = Shape.Boxes; d.Connect = Connect.Wire; d.Solid = false; d.Opaque = false; d.Opacity = 0;
                 d.Cutout = true; d.Hardness = 0; d.Sound = Sound.Stone; d.DropItem = "spark";
                 d.Creative = false; Palette.Remove(d.Id);
@@ -534,7 +534,7 @@ namespace Stratum.Core
                 dd.Variant = i & 1;
                 dd.Shape = Shape.Boxes; dd.Solid = false; dd.Opaque = false; dd.Opacity = 0;
                 dd.Hardness = 0.5f; dd.Sound = Sound.Wood; dd.FlatIcon = true;
-                dd.Top = dd.Side = dd.Bottom = Tex.LeverPole;
+                dd.Top = dd.Side = dd.Bottom = Tex.Lever;
                 dd.Boxes = new[] { Box.Px(5, 0, 4, 11, 3, 12),   // the foot
                                    (i & 1) == 1 ? Box.Px(7, 3, 9, 9, 11, 11)
                                                 : Box.Px(7, 3, 5, 9, 11, 7) };
@@ -561,7 +561,7 @@ namespace Stratum.Core
             // SparkTorch is set when Get reads it. Here the lit state is the family base.
             foreach (bool lit in new[] { true, false })
             {
-                d = lit ? Add("spark_torch", "Spark Torch", Tex.SparkTorch)
+                d = lit ? Add("spark_torch", "Spark Torch", Tex.SparkTorchOn)
                         : Twin("spark_torch_off", "Spark Torch", Tex.SparkTorchOff, Get(SparkTorch));
                 d.Shape = Shape.Torch; d.Solid = false; d.Opaque = false; d.Opacity = 0;
                 d.Emit = (byte)(lit ? 7 : 0); d.Hardness = 0; d.Cutout = true; d.Sound = Sound.Wood;
@@ -591,7 +591,7 @@ namespace Stratum.Core
             {
                 dd.Shape = Shape.Boxes; dd.Solid = false; dd.Opaque = false; dd.Opacity = 0;
                 dd.Emit = 11; dd.Hardness = 0; dd.Sound = Sound.Glass;
-                dd.Top = dd.Side = dd.Bottom = Tex.PortalSide;
+                dd.Top = dd.Side = dd.Bottom = Tex.Portal;
                 dd.Creative = false; dd.DropItem = "";
                 dd.FlatIcon = true;      // a thin panel, not a cube
                 dd.Boxes = new[] { Box.Px(0, 0, 6, 16, 16, 10) };

@@ -93,7 +93,7 @@ namespace Stratum.Core {
                 }
             } else if (id == Blocks.Grass) {
                 var above = Blocks.Get(_get(x, y + 1, z));
-                if (above.Opaque && above.Shape == Blocks.Cube) _set(x, y, z, Blocks.Dirt);
+                if (above.Opaque && above.Shape == Shape.Cube) _set(x, y, z, Blocks.Dirt);
             }
         }
 

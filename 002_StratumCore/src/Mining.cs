@@ -52,11 +52,11 @@ public static class Mining
     /// <summary>The experience an ore frees as it crumbles — 0 where nothing does.</summary>
     public static int XpFor(BlockDef b, Random r) => b.Id switch
     {
-        Blocks.CoalOre => r.Next(0, 3),
-        Blocks.SunstoneOre => r.Next(2, 6),
-        Blocks.JadeOre => r.Next(3, 8),
-        Blocks.EmberOre => r.Next(2, 6),
-        Blocks.SparkOre => r.Next(1, 6),
+        var id when id == Blocks.CoalOre => r.Next(0, 3),
+        var id when id == Blocks.SunstoneOre => r.Next(2, 6),
+        var id when id == Blocks.JadeOre => r.Next(3, 8),
+        var id when id == Blocks.EmberOre => r.Next(2, 6),
+        var id when id == Blocks.SparkOre => r.Next(1, 6),
         _ => 0,
     };
 

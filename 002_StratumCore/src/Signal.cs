@@ -329,7 +329,7 @@ namespace Stratum.Core
 
             // Powered along its axis only: walk both ends until a section is
             // fed. A fed booster up to eight blocks away still powers this one.
-            var (a, b) = Rails.Ends(self);
+            var (a, b, _) = Rails.Ends(self);
             foreach (int dir in new[] { a, b })
             {
                 int px = x, py = y, pz = z;

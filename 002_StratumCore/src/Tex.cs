@@ -30,6 +30,7 @@ public enum Tex : byte
     Portal, Cinderstone, Ash, CinderBricks, EmberOre,
     FarmlandDry, FarmlandWet, Wheat0, Wheat1, Wheat2, Wheat3,
     SaplingOak, SaplingBirch, SaplingPine, SugarCane, HayTop, HaySide,
+    Satchel, EnchantBottom,
     /// <summary>
     /// Count is the number of tiles, not a tile, and equals the number of layers the atlas needs.
     /// </summary>

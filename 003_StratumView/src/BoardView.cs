@@ -143,7 +143,7 @@ namespace Stratum.View
                     return;
                 }
 
-                bool targetIsBlank = _controller.Board.Get(row, col) == TileType.Blank;
+                bool targetIsBlank = _controller.Board.Get(row, col) == TileType.Empty;
                 // Adjacency is a Manhattan distance of exactly 1, so diagonal cells never count.
                 bool isAdjacent = System.Math.Abs(selRow - row) + System.Math.Abs(selCol - col) == 1;
 
@@ -415,11 +415,11 @@ namespace Stratum.View
             {
                 var tilesBefore = new List<int>();
                 for (int r = 0; r < rows; r++)
-                    if (before[c, r] != TileType.Blank) tilesBefore.Add(r);
+                    if (before[c, r] != TileType.Empty) tilesBefore.Add(r);
 
                 var tilesAfter = new List<int>();
                 for (int r = 0; r < rows; r++)
-                    if (after[c, r] != TileType.Blank) tilesAfter.Add(r);
+                    if (after[c, r] != TileType.Empty) tilesAfter.Add(r);
 
                 int count = Mathf.Min(tilesBefore.Count, tilesAfter.Count);
                 for (int i = 0; i < count; i++)
@@ -545,7 +545,7 @@ namespace Stratum.View
                             luckyFirst.Value.Item1, luckyFirst.Value.Item2, targetRow, targetCol));
                     break;
 
-                case AbilityType.SeismicShift:
+                case AbilityType.Earthquake:
                     {
                         // Flash the affected cells and shake the camera together
                         int pending = 2;
@@ -557,27 +557,27 @@ namespace Stratum.View
                     }
                     break;
 
-                case AbilityType.OreDrill:
+                case AbilityType.Drill:
                     yield return StartCoroutine(
                         PlayCellFlash(result.AffectedCells, new Color(1f, 0.2f, 0f)));
                     break;
 
-                case AbilityType.RustAggro:
+                case AbilityType.Dynamite:
                     yield return StartCoroutine(
                         PlayCellFlash(result.AffectedCells, new Color(1f, 0.85f, 0.1f)));
                     break;
 
-                case AbilityType.SonarPing:
+                case AbilityType.Fracking:
                     yield return StartCoroutine(
                         PlayCellFlash(result.AffectedCells, new Color(0.3f, 0.75f, 1f)));
                     break;
 
-                case AbilityType.SpiritAlign:
+                case AbilityType.Metamorphism:
                     yield return StartCoroutine(
                         PlayCellFlash(result.AffectedCells, new Color(0.8f, 0.2f, 1f)));
                     break;
 
-                case AbilityType.FossilHammer:
+                case AbilityType.Tremor:
                     // The roll is skipped when the hammer produced no tremor moves.
                     if (result.TremorMoves != null && result.TremorMoves.Count > 0)
                         yield return StartCoroutine(PlayTremorRoll(result.TremorMoves));
