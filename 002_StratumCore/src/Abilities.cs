@@ -37,19 +37,26 @@ public static class Abilities
         return new AbilityResult(cells, true, 0);
     }
 
-    // Each column's top tile with an empty cell beside it rolls one column that way and falls to
-    // the lowest empty cell there. A tile that has rolled does not roll again.
+    // Each column's top tile with an empty cell beside it, as the board stood, rolls one column
+    // that way and falls to the lowest empty cell below. A roll whose side cell has been filled
+    // by an earlier roll does not happen.
     public static AbilityResult Tremor(Board board)
     {
-        var cells = new List<(int, int)>();
-        var moves = new List<TremorMove>();
-        var landed = new HashSet<(int, int)>();
+        var rollers = new List<(int Row, int Col, bool Left, bool Right)>();
         for (int c = 0; c < GameConfig.GridCols; c++)
         {
             int row = TopTile(board, c);
-            if (row < 0 || landed.Contains((row, c))) continue;
+            if (row < 0) continue;
             bool left = c > 0 && board.Get(row, c - 1) == TileType.Empty;
             bool right = c + 1 < GameConfig.GridCols && board.Get(row, c + 1) == TileType.Empty;
+            if (left || right) rollers.Add((row, c, left, right));
+        }
+
+        var result = new AbilityResult(new List<(int, int)>(), true, 0);
+        foreach (var (row, c, canLeft, canRight) in rollers)
+        {
+            bool left = canLeft && board.Get(row, c - 1) == TileType.Empty;
+            bool right = canRight && board.Get(row, c + 1) == TileType.Empty;
             if (!left && !right) continue;
             // With room on both sides the direction is a coin toss.
             bool goLeft = left && (!right || board.Rng.Next(2) == 0);
@@ -60,17 +67,14 @@ public static class Abilities
             var type = board.Get(row, c);
             board.Set(row, c, TileType.Empty);
             board.Set(toRow, toCol, type);
-            landed.Add((toRow, toCol));
-            cells.Add((row, c));
-            cells.Add((toRow, toCol));
-            moves.Add(new TremorMove
+            result.AffectedCells.Add((row, c));
+            result.AffectedCells.Add((toRow, toCol));
+            result.TremorMoves.Add(new TremorMove
             {
                 FromRow = row, FromCol = c, ToRow = toRow, ToCol = toCol,
                 TileType = type, DirectionLeft = goLeft
             });
         }
-        var result = new AbilityResult(cells, true, 0);
-        result.TremorMoves.AddRange(moves);
         return result;
     }
 
