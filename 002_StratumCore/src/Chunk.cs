@@ -72,7 +72,7 @@ public sealed class Chunk
 // Per-block contents kept beside the chunks: chest stacks and sign text.
 public sealed class Containers
 {
-  public const int ChestSlots = 27, SignChars = 90; // a chest's slot count, and a sign's whole text budget (four 24-character lines)
+  public const int ChestSlots = 27, SignChars = 99; // a chest's slot count, and a sign's whole text budget (four 24-character lines)
   const int Version = 2;
   public static (int x, int y, int z) Unkey(long k)
   { int x = (int)(k >> 38), z = (int)(k >> 12 & 0x3FFFFFF), y = (int)(k & 0xFFF); return (x << 6 >> 6, y, z << 6 >> 6); }
