@@ -149,9 +149,7 @@ namespace Stratum.Host
                 return "usage: tile ROW COL";
             var board = Find<BoardView>();
             if (board == null || Camera.main == null) return "no board here";
-            var world = new Vector3((col - (GameConfig.GridCols - 1) / 2f) * board.TileSpacing,
-                                    ((GameConfig.GridRows - 1) / 2f - row) * board.TileSpacing, 0f);
-            var screen = Camera.main.WorldToScreenPoint(world);
+            var screen = Camera.main.WorldToScreenPoint(board.GridWorldPos(col, row));
             return Press(() => Engine.PressMouse(0, new Vector2(screen.x, screen.y)));
         }
 

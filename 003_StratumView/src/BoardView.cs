@@ -86,7 +86,7 @@ namespace Stratum.View
         /// </summary>
         float GridWorldY(int row) => ((GameConfig.GridRows - 1) / 2f - row) * tileSpacing;
 
-        Vector3 GridWorldPos(int col, int row)
+        public Vector3 GridWorldPos(int col, int row)
         {
             float x = (col - (GameConfig.GridCols - 1) / 2f) * tileSpacing;
             float y = ((GameConfig.GridRows - 1) / 2f - row) * tileSpacing;
