@@ -76,7 +76,7 @@ namespace Stratum.View
             { AbilityType.Drill,         "drill" },
             { AbilityType.Tremor,        "tremor" },
             { AbilityType.LuckyStrike,   "lucky_strike" },
-            { AbilityType.Earthquake,         "quake" },
+            { AbilityType.Earthquake,    "quake" },
             { AbilityType.Metamorphism,  "metamorphism" },
         };
 
@@ -88,7 +88,7 @@ namespace Stratum.View
             { AbilityType.Drill,        "Drill" },
             { AbilityType.Tremor,       "Tremor" },
             { AbilityType.LuckyStrike,  "Lucky Strike" },
-            { AbilityType.Earthquake,        "Earthquake" },
+            { AbilityType.Earthquake,   "Earthquake" },
             { AbilityType.Metamorphism, "Metamorphism" },
         };
 
@@ -99,7 +99,7 @@ namespace Stratum.View
             { AbilityType.Drill,        "Click a tile to clear its entire column." },
             { AbilityType.Tremor,       "Shakes the board, shifting tiles into new positions." },
             { AbilityType.LuckyStrike,  "Click two tiles to force a swap — even if no match exists." },
-            { AbilityType.Earthquake,        "Scrambles all tiles randomly across the board." },
+            { AbilityType.Earthquake,   "Scrambles all tiles randomly across the board." },
             { AbilityType.Metamorphism, "Click a source tile type, then a target — converts all source tiles." },
         };
 
