@@ -150,9 +150,8 @@ public sealed class Containers
       f.Write(Signs.Count);
       foreach (var (k, s) in Signs) { f.Write(k); f.Write(s); }
     }
-    // The old file is deleted before the move because File.Move here does not overwrite.
-    if (File.Exists(file)) File.Delete(file);
-    File.Move(tmp, file);
+    // The move overwrites the old file in one step, so a crash leaves either the old file or the new one.
+    File.Move(tmp, file, true);
     Dirty = false;
   }
 

@@ -172,14 +172,16 @@ public sealed class Inventory
         return true;
     }
 
-    /// <summary>Takes the inputs and adds the output; rolls back when the output doesn't fit.</summary>
+    /// <summary>Takes the inputs and adds the output; rolls back when an input runs short or the output doesn't fit.</summary>
     public bool Craft(Recipe r)
     {
         if (!CanCraft(r)) return false;
-        // The snapshot is taken before any input is removed, so the slots can be restored when the
-        // output does not fit.
+        // The snapshot is taken before any input is removed, so the slots can be restored when an
+        // input runs short or the output does not fit.
         var backup = (Stack[])Slots.Clone();
-        foreach (var (id, n) in r.In) Take(id, n);
+        // Two inputs that match the same items can pass CanCraft and still run short here.
+        foreach (var (id, n) in r.In)
+            if (!Take(id, n)) { Array.Copy(backup, Slots, Size); return false; }
         // Any leftover output means the craft failed. The slots are restored from the snapshot so
         // that no inputs are lost.
         if (Add(r.Out, r.Count) > 0)

@@ -374,10 +374,9 @@ namespace Stratum.Core
             // The whole herd goes to the temp file first. The real file is replaced only after the
             // writer is closed.
             using (var w = new System.IO.BinaryWriter(System.IO.File.Create(tmp))) Write(w);
-            // File.Move will not overwrite here, so the old file must go first. A crash between
-            // these two lines leaves only the .tmp file.
-            if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
-            System.IO.File.Move(tmp, path);
+            // File.Move overwrites the old file in one step, so a crash leaves either the old file
+            // or the new one.
+            System.IO.File.Move(tmp, path, true);
         }
 
         public void LoadFile(string path)
@@ -922,8 +921,9 @@ namespace Stratum.Core
             // Stuck in a block (placed on top of it): lift out.
             if (Body.Blocked(_get, m.X, m.Y + 0.05f, m.Z, hw * 0.8f, h * 0.8f)) m.Y += 2f * dt;
 
-            // Below −30 the mob dies without Hurt, so no Died event or sound is raised.
-            if (m.Y < -30) { m.Health = 0; m.Dead = 0.01f; }
+            // Below −30 the mob dies without Hurt, so no Died event or sound is raised. Once dead it
+            // is left to its countdown.
+            if (m.Y < -30 && m.Dead <= 0) { m.Health = 0; m.Dead = 0.01f; }
         }
 
         private void Hazards(Mob m, float dt)
