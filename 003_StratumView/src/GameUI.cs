@@ -104,7 +104,7 @@ namespace Stratum.View
         };
 
         private static readonly Color ColorAffordable   = new Color(0.25f, 0.25f, 0.25f);
-        private static readonly Color ColorUnaffordable = new Color(0.25f, 0.25f, 0.25f);
+        private static readonly Color ColorUnaffordable = new Color(0.12f, 0.12f, 0.12f);
         private static readonly Color ColorArmedBase    = new Color(0.9f,  0.6f,  0.1f);
         private static readonly Color ColorGold          = new Color(1f,   0.84f, 0f);
         private static readonly Color ColorBorder        = new Color(0.7f, 0.7f, 0.7f, 1f);
@@ -218,6 +218,7 @@ namespace Stratum.View
             _nameEntryPanel.SetActive(false);
             _hofPanel.SetActive(false);
             boardView.Restart();
+            _lastActiveTileTypes = boardView.Controller.ActiveTileTypes;
         }
 
         // ── Score panel ──────────────────────────────────────────────────────
@@ -524,9 +525,8 @@ namespace Stratum.View
         private void UpdateNotification(GameController ctrl)
         {
             int current = ctrl.ActiveTileTypes;
-            // This only triggers on an increase. A drop in ActiveTileTypes, for example on
-            // restart, is ignored and does not reset the baseline, so the notice would not show
-            // again until the count passes its earlier maximum.
+            // This only triggers on an increase. The baseline is taken again on restart, so the
+            // next game's new stone types show the notice too.
             if (current > _lastActiveTileTypes)
             {
                 _notificationLabel.text = "NEW DEPTH — NEW STONE TYPE DETECTED";
