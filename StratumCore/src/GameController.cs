@@ -69,7 +69,7 @@ public class GameController
         InitBoard();
     }
 
-    // 7.4.1 Swap Logic — select, adjacency, do swap, check match or revert
+    // Swap Logic — select, adjacency, do swap, check match or revert
     public void Select(int row, int col)
     {
         if (IsGameOver) return;
@@ -160,10 +160,10 @@ public class GameController
         return false;
     }
 
-    // 7.4.2 Match Detection — delegated to Match class
+    // Match Detection — delegated to Match class
     public List<HashSet<(int, int)>> FindCurrentMatches() => Match.FindMatches(Board);
 
-    // 7.4.3 Clear Matches — score and remove tiles
+    // Clear Matches — score and remove tiles
     public void ClearMatches(List<HashSet<(int, int)>> matches, int cascadeLevel)
     {
         // Scoring comes before removal, and listeners get the groups while the tiles are still on
@@ -176,7 +176,7 @@ public class GameController
         Board.RemoveTiles(all);
     }
 
-    // 7.4.4 Gravity & Inject — apply gravity, update depth, check expansion, return injection positions for animation
+    // Gravity & Inject — apply gravity, update depth, check expansion, return injection positions for animation
     public List<(int Row, int Col)> RunGravityAndInject()
     {
         Board.ApplyGravity();
@@ -190,7 +190,7 @@ public class GameController
         {
             // Injected rows are taken as the bottom rows of the 8x8 grid, e.g. 2 injections give
             // rows 6 and 7.
-            int rows = 8, cols = 8;
+            int rows = GameConfig.GridRows, cols = GameConfig.GridCols;
             for (int r = rows - injections; r < rows; r++)
                 for (int c = 0; c < cols; c++)
                     if (Board.Get(r, c) != TileType.Empty)
@@ -200,7 +200,7 @@ public class GameController
         return injectedPositions;
     }
 
-    // 7.4.5 Resolve Loop — step by step cascade
+    // Resolve Loop — step by step cascade
     // Returns true if matches were cleared in this step
     public bool ResolveOneStep(int cascadeLevel)
     {
@@ -220,7 +220,7 @@ public class GameController
             cascadeLevel++;
     }
 
-    // 7.5.1 Arm / Fire
+    // Arm / Fire
     public bool ArmAbility(AbilityType ability)
     {
         if (IsGameOver) return false;
@@ -468,7 +468,7 @@ public class GameController
         return null;
     }
 
-    // 7.6 Tile Expansion
+    // Tile Expansion
     public void CheckTileExpansion()
     {
         if (!GameConfig.TileExpansionEnabled) return;
@@ -484,7 +484,7 @@ public class GameController
         }
     }
 
-    // 7.7 Game Over Check
+    // Game Over Check
     public void CheckGameOver()
     {
         // The game goes on while a matching swap exists or any ability costs no more than the
@@ -498,7 +498,7 @@ public class GameController
         OnGameOver?.Invoke();
     }
 
-    // 7.5 장착 중인 어빌리티 취소 (설계서 상 '장착' 기능의 연장선)
+    // 장착 중인 어빌리티 취소
     public void DisarmAbility()
     {
         AbilitySystem.Disarm();

@@ -25,7 +25,7 @@ public static class Match
     private static List<(TileType Type, HashSet<(int, int)> Cells)> FindAllRuns(Board board)
     {
         var allRuns = new List<(TileType Type, HashSet<(int, int)> Cells)>();
-        int rows = 8, cols = 8;
+        int rows = GameConfig.GridRows, cols = GameConfig.GridCols;
 
         for (int r = 0; r < rows; r++)
         {

@@ -20,7 +20,7 @@ public class Scorer
         TotalPowerAcquired = 0;
     }
 
-    // 7.1 Match Scoring
+    // Match Scoring
     public void ScoreMatches(List<HashSet<(int, int)>> matchGroups, int cascadeLevel)
     {
         foreach (var group in matchGroups)
@@ -33,14 +33,14 @@ public class Scorer
         }
     }
 
-    // 7.2 Add Power
+    // Add Power
     public void AddPower(int amount)
     {
         PowerScore += amount;
         TotalPowerAcquired += amount;
     }
 
-    // 7.3 Spend Power
+    // Spend Power
     public void SpendPower(int amount) => PowerScore -= amount;
 
     public void RecordClears(int count) => TilesCleared += count;
