@@ -33,7 +33,7 @@ namespace Stratum.View
 
         // ── Ability power header ────────────────────────────────────────────
         private TextMeshProUGUI _abilityPowerHeader;
-        private TextMeshProUGUI _abilityPowerLabel;
+        private TextMeshProUGUI _abilityPowerValue;
 
         // ── Tooltip ─────────────────────────────────────────────────────────
         private AbilityTooltip _tooltip;
@@ -256,8 +256,8 @@ namespace Stratum.View
             _depthValue.text   = $"{s.DepthScore}";
             _scoreValue.text   = $"{s.TotalPowerAcquired:N0}";
             _tilesValue.text   = $"{s.TilesCleared}";
-            if (_abilityPowerLabel != null)
-                _abilityPowerLabel.text = $"{s.PowerScore:N0}";
+            if (_abilityPowerValue != null)
+                _abilityPowerValue.text = $"{s.PowerScore:N0}";
         }
 
         // ── Ability panel (right edge) ───────────────────────────────────────
@@ -300,7 +300,7 @@ namespace Stratum.View
             pv.text = "0"; pv.fontSize = 44; pv.color = ColorGold;
             pv.alignment = TextAlignmentOptions.Center;
             pv.richText = true;
-            _abilityPowerLabel = pv;
+            _abilityPowerValue = pv;
 
             // Panel — fixed initial size, resized to the buttons once the board is laid out
             GameObject panel = CreatePanel("AbilityPanel", TextAnchor.UpperRight, new Vector2(1, 1), new Vector2(1, 1),
@@ -370,10 +370,10 @@ namespace Stratum.View
                     // The tooltip is placed at the screen position of the world origin, the board
                     // centre, not at the button. If there is no main camera it falls back to the
                     // screen centre.
-                    Vector2 worldSide = cam != null
+                    Vector2 screenPos = cam != null
                         ? (Vector2)cam.WorldToScreenPoint(Vector3.zero)
                         : new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
-                    _tooltip.Show($"<b>{name}</b>\n{desc}", worldSide);
+                    _tooltip.Show($"<b>{name}</b>\n{desc}", screenPos);
                 });
                 trigger.triggers.Add(enterEntry);
 
@@ -437,18 +437,18 @@ namespace Stratum.View
 
                 // Show a source-set checkmark on the Metamorphism button after the first tile is chosen.
                 // Buttons with an icon show only the label text, without the short name.
-                bool metaHasIcon = _abilityIcons[i] != null;
+                bool hasIcon = _abilityIcons[i] != null;
                 if (ability == AbilityType.Metamorphism &&
                     abs.ArmedAbility == AbilityType.Metamorphism &&
                     abs.MetamorphismSourceType != null)
                 {
-                    _abilityLabels[i].text = metaHasIcon ? "SRC✓" : $"META\nSRC✓";
+                    _abilityLabels[i].text = hasIcon ? "SRC✓" : $"META\nSRC✓";
                 }
                 else
                 {
                     // Buttons with an icon show only the cost, because the icon takes the left
                     // part of the button.
-                    _abilityLabels[i].text = metaHasIcon ? $"{cost}" : $"{AbilityShortNames[i]}\n{cost}";
+                    _abilityLabels[i].text = hasIcon ? $"{cost}" : $"{AbilityShortNames[i]}\n{cost}";
                 }
 
                 // Armed: pulse between amber and gold with a distinct accent border
@@ -829,10 +829,10 @@ namespace Stratum.View
             SetPanelAtFrac(_abilityPanel, rightFrac, panelWidth);
 
             // Place the power header at the ability panel's position and push the buttons below it
-            if (_abilityPowerLabel != null)
+            if (_abilityPowerValue != null)
             {
                 var abilityRT   = _abilityPanel.GetComponent<RectTransform>();
-                var headerLabelRT = _abilityPowerLabel.transform.parent.GetComponent<RectTransform>();
+                var headerLabelRT = _abilityPowerValue.transform.parent.GetComponent<RectTransform>();
                 float headerH  = headerLabelRT.sizeDelta.y;
                 float gap      = 6f;
 
