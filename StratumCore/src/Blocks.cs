@@ -322,13 +322,13 @@ namespace Stratum.Core
             {
                 // Bit 0 marks the opened state, a vertical panel at the back of the cell. Bit 0
                 // clear is a flat panel lying on the floor.
-                bool flat = i % 2 == 1;
+                bool open = i % 2 == 1;
                 dd.Variant = i % 2;
                 dd.Opens = true;
                 dd.Shape = Shape.Boxes; dd.Opaque = false; dd.Opacity = 0; dd.Cutout = true;
                 dd.Hardness = 3f; dd.Tool = Tool.Axe; dd.Sound = Sound.Wood;
                 dd.Top = dd.Bottom = dd.Side = Tex.Trapdoor;
-                dd.Boxes = new[] { flat ? Box.Px(0, 0, 13, 16, 16, 16) : Box.Px(0, 0, 0, 16, 3, 16) };
+                dd.Boxes = new[] { open ? Box.Px(0, 0, 13, 16, 16, 16) : Box.Px(0, 0, 0, 16, 3, 16) };
             }, i => i / 2);
             Ladder = Facings("ladder", "Ladder", 4, (dd, i) =>
             {
@@ -352,14 +352,14 @@ namespace Stratum.Core
             {
                 // Bit 0 selects the open state, where the gate swings into two leaves. The open
                 // gate is not marked Tall.
-                bool ns = i % 2 == 1;
+                bool open = i % 2 == 1;
                 dd.Variant = i % 2;
                 dd.Opens = true;
-                dd.Tall = !ns;
+                dd.Tall = !open;
                 dd.Shape = Shape.Boxes; dd.Opaque = false; dd.Opacity = 0;
                 dd.Hardness = 2f; dd.Tool = Tool.Axe; dd.Sound = Sound.Wood;
                 dd.Side = dd.Top = dd.Bottom = Tex.OakPlanks;
-                dd.Boxes = ns ? new[] { Box.Px(0, 5, 7, 2, 16, 9), Box.Px(14, 5, 7, 16, 16, 9),
+                dd.Boxes = open ? new[] { Box.Px(0, 5, 7, 2, 16, 9), Box.Px(14, 5, 7, 16, 16, 9),
                                         Box.Px(0, 6, 9, 2, 15, 15), Box.Px(14, 6, 9, 16, 15, 15) }
                               : new[] { Box.Px(0, 5, 7, 2, 16, 9), Box.Px(14, 5, 7, 16, 16, 9),
                                         Box.Px(2, 6, 7, 14, 9, 9), Box.Px(2, 12, 7, 14, 15, 9),
@@ -447,7 +447,7 @@ namespace Stratum.Core
             }
 
             // Wheat stages 0-3.
-            for (int st = 0; st < 4; st++)
+            for (int st = 0; st < WheatStages; st++)
             {
                 // Assumes Wheat0..Wheat3 are consecutive Tex values. The ids wheat_0..wheat_3 are
                 // also consecutive, so stage = id - Wheat.
@@ -506,9 +506,9 @@ namespace Stratum.Core
             // Registers a second state right after its first, with Variant 1 and BaseId pointing
             // to the first. It drops the first state's item and stays out of the Palette. The
             // first state must already be registered.
-            BlockDef Twin(string key, string name, Tex fr, BlockDef first)
+            BlockDef Twin(string key, string name, Tex all, BlockDef first)
             {
-                var dd = Add(key, name, fr);
+                var dd = Add(key, name, all);
                 dd.BaseId = first.Id; dd.Variant = 1; dd.Creative = false; Palette.Remove(dd.Id);
                 dd.DropItem = Keys[first.Id];
                 return dd;
@@ -518,16 +518,16 @@ namespace Stratum.Core
             d.DropItem = "spark"; d.DropCount = 4; d.Emit = 0; SparkOre = d.Id;
             // The off wire is registered first, so SparkWire is already set when the on-state Twin
             // reads it. Swapping the array order would make Get(SparkWire) read id 0.
-            foreach (bool draw in new[] { false, true })
+            foreach (bool on in new[] { false, true })
             {
-                d = draw ? Twin("spark_wire_on", "Spark Wire", Tex.WireOn, Get(SparkWire))
+                d = on ? Twin("spark_wire_on", "Spark Wire", Tex.WireOn, Get(SparkWire))
                          : Add("spark_wire", "Spark Wire", Tex.WireOff);
                 d.Shape = Shape.Boxes; d.Connect = Connect.Wire; d.Solid = false; d.Opaque = false; d.Opacity = 0;
                 d.Cutout = true; d.Hardness = 0; d.Sound = Sound.Stone; d.DropItem = "spark";
                 d.Creative = false; Palette.Remove(d.Id);
                 d.FlatIcon = true;
                 d.Boxes = new[] { new Box(0, 0, 0, 1, 0.0625f, 1f) };
-                if (!draw) SparkWire = d.Id;
+                if (!on) SparkWire = d.Id;
             }
             Lever = Facings("lever", "Lever", 4, (dd, i) =>
             {
@@ -758,7 +758,7 @@ namespace Stratum.Core
 
         public static BlockDef Get(byte id)
         {
-            return Defs[id] ?? Defs[0];
+            return Defs[id] ?? Defs[Air];
         }
 
         /// <summary>
@@ -777,7 +777,7 @@ namespace Stratum.Core
         {
             byte id;
             // An unknown key maps to air (0).
-            return ByKey.TryGetValue(key, out id) ? id : (byte)0;
+            return ByKey.TryGetValue(key, out id) ? id : Air;
         }
 
         public static int Count

@@ -51,7 +51,7 @@ public static class Body
     int x0 = (int)Math.Floor(sl[0] + Eps), x1 = (int)Math.Floor(sr[0] - Eps), z0 = (int)Math.Floor(sl[2] + Eps), z1 = (int)Math.Floor(sr[2] - Eps);
     int y0 = (int)Math.Floor(sl[1] + Eps), y1 = (int)Math.Floor(sr[1] - Eps);
     float nd = d;
-    Span<float> box = stackalloc float[3], top = stackalloc float[3];
+    Span<float> boxLo = stackalloc float[3], boxHi = stackalloc float[3];
     for (int wy = y0 - 1; wy <= y1; wy++)
       for (int wz = z0; wz <= z1; wz++)
         for (int wx = x0; wx <= x1; wx++)
@@ -64,25 +64,25 @@ public static class Body
           {
             // A block without boxes is tested as one unit cube. A tall block's boxes are raised as
             // they are in Blocked.
-            Box box_ = shape != null ? (b.Tall ? Raise(shape[s]) : shape[s]) : whole;
-            box[0] = wx + box_.X0; box[1] = wy + box_.Y0; box[2] = wz + box_.Z0;
-            top[0] = wx + box_.X1; top[1] = wy + box_.Y1; top[2] = wz + box_.Z1;
+            Box box = shape != null ? (b.Tall ? Raise(shape[s]) : shape[s]) : whole;
+            boxLo[0] = wx + box.X0; boxLo[1] = wy + box.Y0; boxLo[2] = wz + box.Z0;
+            boxHi[0] = wx + box.X1; boxHi[1] = wy + box.Y1; boxHi[2] = wz + box.Z1;
             bool lateral = true;
             for (int a = 0; a < 3 && lateral; a++)
-              if (a != axis && !(top[a] > l[a] + Eps && box[a] < r[a] - Eps)) lateral = false; // no overlap across the travel: not in the way
+              if (a != axis && !(boxHi[a] > l[a] + Eps && boxLo[a] < r[a] - Eps)) lateral = false; // no overlap across the travel: not in the way
             if (!lateral) continue;
             if (d > 0)
             {
-              if (box[axis] < r[axis] - Eps) continue; // begins before the high bound: not ahead
-              float gap = box[axis] - r[axis] - 0.001f; // stops a millimetre short of whatever it meets
+              if (boxLo[axis] < r[axis] - Eps) continue; // begins before the high bound: not ahead
+              float gap = boxLo[axis] - r[axis] - 0.001f; // stops a millimetre short of whatever it meets
               // nd only ever shrinks toward zero and never changes sign. A box already closer than
               // the millimetre margin yields 0, not a backward push.
               if (gap < nd) nd = Math.Max(0, gap);
             }
             else
             {
-              if (top[axis] > l[axis] + Eps) continue; // ends after the low bound: not ahead
-              float gap = top[axis] - l[axis] + 0.001f;
+              if (boxHi[axis] > l[axis] + Eps) continue; // ends after the low bound: not ahead
+              float gap = boxHi[axis] - l[axis] + 0.001f;
               // This mirrors the positive case. For d = -2 with a box top 0.5 below the body, nd
               // becomes -0.499.
               if (gap > nd) nd = Math.Min(0, gap);

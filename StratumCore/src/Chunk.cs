@@ -175,7 +175,7 @@ public sealed class Containers
               if (ty < 1 || ty >= Chunk.Height - 1) continue;
               var here = Blocks.Get(get(tx, ty, tz));
               // A cell is free when it is air or a replaceable block with no fluid.
-              if (here.Id != 0 && !(here.Replaceable && here.Fluid == 0)) continue;
+              if (here.Id != Blocks.Air && !(here.Replaceable && here.Fluid == 0)) continue;
               if (Blocks.Get(get(tx, ty - 1, tz)).Solid) return (tx, ty, tz);
             }
     return (x, y, z);
