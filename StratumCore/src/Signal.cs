@@ -39,8 +39,8 @@ namespace Stratum.Core
         // wire's tick.
         private const int MaxCells = 6000;
         private float _time;
-        private readonly HashSet<(int, int, int)> _was = new HashSet<(int, int, int)>();                      // doors the signal holds open
-        private readonly Dictionary<(int, int, int), (float at, byte back)> _later
+        private readonly HashSet<(int, int, int)> _heldOpen = new HashSet<(int, int, int)>();                 // doors the signal holds open
+        private readonly Dictionary<(int, int, int), (float at, byte to)> _later
             = new Dictionary<(int, int, int), (float, byte)>();                    // pending changes, due times
         private readonly Dictionary<(int, int, int), float> _plates
             = new Dictionary<(int, int, int), float>();                            // plates being stood on → when
@@ -183,11 +183,11 @@ namespace Stratum.Core
             bool rise = !Conductor(get(x,     y + 1, z));
             for (int d = 0; d < 4; d++)
             {
-                int a = x + DX[d], c = z + DZ[d];
-                byte b = get(a, y, c);
+                int nx = x + DX[d], nz = z + DZ[d];
+                byte b = get(nx, y, nz);
                 if (WireJoins(b, d)) { m |= 1 << d; continue; }
-                if (rise  && IsWire(get(a, y + 1, c))) { m |= 1 << d; continue; }
-                if (!Conductor(b) && IsWire(get(a, y - 1, c))) { m |= 1 << d; }
+                if (rise  && IsWire(get(nx, y + 1, nz))) { m |= 1 << d; continue; }
+                if (!Conductor(b) && IsWire(get(nx, y - 1, nz))) { m |= 1 << d; }
             }
             return m;
         }
@@ -275,16 +275,16 @@ namespace Stratum.Core
                 if (due != null)
                     foreach (var k in due)
                     {
-                        var to = _later[k].back;
+                        var to = _later[k].to;
                         _later.Remove(k);
-                        int a = k.Item1, _y = k.Item2, c = k.Item3;
-                        byte id = _get(a, _y, c);
+                        int x = k.Item1, y = k.Item2, z = k.Item3;
+                        byte id = _get(x, y, z);
 
                         // Only if this is still the block that was waiting and
                         // has not been broken since.
                         if (id != 0 && Base(id) == Base(to) && id != to)
                         {
-                            Put(a, _y, c, to);
+                            Put(x, y, z, to);
                         }
                     }
             }
@@ -344,9 +344,9 @@ namespace Stratum.Core
                         // When the next cell is not a booster, the walk climbs a slope first and
                         // only then tries a step down. If neither holds, that direction ends.
                         bool slope = Rails.Booster(get(px, py + 1, pz));
-                        bool yard  = Rails.Booster(get(px, py - 1, pz));
+                        bool stepDown = Rails.Booster(get(px, py - 1, pz));
                         if (slope) { py += 1; }
-                        else if (yard) { py -= 1; }
+                        else if (stepDown) { py -= 1; }
                         else break;
                     }
                     if (Fed(get, px, py, pz)) { return true; }
@@ -360,8 +360,8 @@ namespace Stratum.Core
         {
             for (int d = 0; d < 6; d++)
             {
-                int a = x + DX[d], b = y + DY[d], c = z + DZ[d];
-                byte id = get(a, b, c);
+                int nx = x + DX[d], ny = y + DY[d], nz = z + DZ[d];
+                byte id = get(nx, ny, nz);
 
                 // A source or a wire right beside the rail.
                 if (IsWire(id) || IsLever(id) || IsButton(id) || IsPlate(id) || IsTorch(id))
@@ -386,7 +386,7 @@ namespace Stratum.Core
                 {
                     for (int e = 0; e < 6; e++)
                     {
-                        byte outer = get(a + DX[e], b + DY[e], c + DZ[e]);
+                        byte outer = get(nx + DX[e], ny + DY[e], nz + DZ[e]);
                         if ((IsLever(outer) || IsButton(outer) || IsPlate(outer)) && On(outer)) { return true; }
                         // Through a conductor, only a lit wire lying on top of it (e == 4) feeds
                         // the rail. A lever, button or plate that is on feeds it from any side.
@@ -423,12 +423,12 @@ namespace Stratum.Core
             // removed still leads the walk to what it used to touch.
             _cells.Clear();
             _q.Clear();
-            foreach (var (a, c, e) in seeds)
+            foreach (var (x, y, z) in seeds)
             {
-                Visit(a, c, e);
+                Visit(x, y, z);
                 for (int i = 0; i < 6; i++)
                 {
-                    Visit(a + DX[i], c + DY[i], e + DZ[i]);
+                    Visit(x + DX[i], y + DY[i], z + DZ[i]);
                 }
             }
 
@@ -439,14 +439,14 @@ namespace Stratum.Core
                 bool part = IsPart(self);
                 for (int i = 0; i < 6; i++)
                 {
-                    int a = x + DX[i], c = y + DY[i], e = z + DZ[i];
-                    byte n = _get(a, c, e);
+                    int nx = x + DX[i], ny = y + DY[i], nz = z + DZ[i];
+                    byte n = _get(nx, ny, nz);
                     // A part spreads into parts and conductors, but a conductor spreads only into
                     // parts. The walk can step through one solid block to reach what it touches,
                     // but never crawls through connected terrain.
                     if (part ? (IsPart(n) || Conductor(n)) : IsPart(n))
                     {
-                        Visit(a, c, e);
+                        Visit(nx, ny, nz);
                     }
                 }
 
@@ -555,7 +555,7 @@ namespace Stratum.Core
                     // A level steps to a wire on its own level, one up when
                     // nothing solid is above, or one down when nothing solid
                     // stands beside.
-                    bool conductorOver = !Conductor(_get(x, y + 1, z));
+                    bool rise = !Conductor(_get(x, y + 1, z));
                     for (int i = 0; i < 4; i++)
                     {
                         int nx = x + DX[i], nz = z + DZ[i];
@@ -565,7 +565,7 @@ namespace Stratum.Core
                             p = (nx, y, nz);
                         }
                         // Up a step only across an AIR gap — not a wall.
-                        else if (conductorOver && IsWire(_get(nx, y + 1, nz)))
+                        else if (rise && IsWire(_get(nx, y + 1, nz)))
                         {
                             p = (nx, y + 1, nz);
                         }
@@ -622,7 +622,7 @@ namespace Stratum.Core
                     {
                         // A cell that turned to air forgets any door state, so a door placed there
                         // later starts closed in memory.
-                        _was.Remove(c);
+                        _heldOpen.Remove(c);
                         continue;
                     }
                     var def = Blocks.Get(b);
@@ -685,7 +685,7 @@ namespace Stratum.Core
                         continue;
                     }
 
-                    bool p2 = Powered(c, x, y, z);
+                    bool powered = Powered(c, x, y, z);
                     bool dbl = def.BaseId == Blocks.OakDoor;
 
                     // A two-block door is powered through either half.
@@ -694,26 +694,26 @@ namespace Stratum.Core
                         // For a two-block door, variant bit 0 set means the other half lies one
                         // block below; otherwise it lies one block above.
                         var pr = (def.Variant & 1) == 1 ? (x, y - 1, z) : (x, y + 1, z);
-                        p2 |= Powered(pr, pr.Item1, pr.Item2, pr.Item3);
+                        powered |= Powered(pr, pr.Item1, pr.Item2, pr.Item3);
                     }
 
-                    // _was remembers what the signal last did to this door. A door only swings
+                    // _heldOpen remembers what the signal last did to this door. A door only swings
                     // when power changes, so one opened or shut by hand is left alone while the
                     // power stays as it was.
-                    bool opened = _was.Contains(c);
+                    bool opened = _heldOpen.Contains(c);
 
-                    if (p2 == opened)
+                    if (powered == opened)
                     {
                         continue;
                     }
-                    if (p2) { _was.Add(c); } else { _was.Remove(c); }
+                    if (powered) { _heldOpen.Add(c); } else { _heldOpen.Remove(c); }
 
                     // A two-block door keeps its open state in bit 1, leaving bit 0 for the half
                     // marker. Other opening blocks use bit 0.
                     int bit = dbl ? 2 : 1;
 
                     bool bitNow = (def.Variant & bit) != 0;
-                    if (bitNow == p2)
+                    if (bitNow == powered)
                     {
                         continue;
                     }
@@ -728,12 +728,12 @@ namespace Stratum.Core
                     var other = (def.Variant & 1) == 1 ? (x, y - 1, z) : (x, y + 1, z);
                     byte ob = _get(other.Item1, other.Item2, other.Item3);
                     // The partner is flipped only if it is still a door half whose open bit
-                    // disagrees with the new power. Its _was entry is kept in step, so the
+                    // disagrees with the new power. Its _heldOpen entry is kept in step, so the
                     // partner's own turn in this loop sees no edge and does not flip it back.
-                    if (Blocks.Get(ob).BaseId == Blocks.OakDoor && ((Blocks.Get(ob).Variant & 2) != 0) != p2)
+                    if (Blocks.Get(ob).BaseId == Blocks.OakDoor && ((Blocks.Get(ob).Variant & 2) != 0) != powered)
                     {
                         _set(other.Item1, other.Item2, other.Item3, Blocks.Flip(ob, 2));
-                        if (p2) { _was.Add(other); } else { _was.Remove(other); }
+                        if (powered) { _heldOpen.Add(other); } else { _heldOpen.Remove(other); }
                     }
                 }
             }
@@ -757,7 +757,7 @@ namespace Stratum.Core
             // Asking again for the byte already pending keeps the original due time. Constant
             // re-updates then cannot postpone a change forever, while a different target restarts
             // the wait.
-            if (_later.TryGetValue(c, out var pend) && pend.back == id)
+            if (_later.TryGetValue(c, out var pend) && pend.to == id)
             {
                 return;
             }
@@ -778,17 +778,17 @@ namespace Stratum.Core
             }
             // Bits 0 and 2 lie on one axis and bits 1 and 3 on the other. A wire with arms on both
             // axes yields nothing, so a turn or branch powers no side block.
-            bool ew = (m & 0b0101) != 0, ns = (m & 0b1010) != 0;
-            if (ew && !ns) { yield return 0; yield return 2; }
-            else if (ns && !ew) { yield return 1; yield return 3; }
+            bool alongZ = (m & 0b0101) != 0, alongX = (m & 0b1010) != 0;
+            if (alongZ && !alongX) { yield return 0; yield return 2; }
+            else if (alongX && !alongZ) { yield return 1; yield return 3; }
         }
 
         private bool Powered((int, int, int) c, int x, int y, int z)
         {
             for (int i = 0; i < 6; i++)
             {
-                int a = x + DX[i], b = y + DY[i], d = z + DZ[i];
-                byte n = _get(a, b, d);
+                int nx = x + DX[i], ny = y + DY[i], nz = z + DZ[i];
+                byte n = _get(nx, ny, nz);
                 if ((IsLever(n) || IsButton(n) || IsPlate(n) || IsTorch(n)) && On(n))
                 {
                     // A torch ABOVE does not count.
@@ -804,13 +804,13 @@ namespace Stratum.Core
 
                 // A lit wire delivers from above, or sideways through the
                 // arms its Points name.
-                if (IsWire(n) && _level.ContainsKey((a, b, d)))
+                if (IsWire(n) && _level.ContainsKey((nx, ny, nz)))
                 {
                     // Only a lit wire directly above powers a block. From the side, the wire must
                     // point into it, and a wire below gives nothing.
                     if (i == 4) { return true; }
                     if (i < 4)
-                        foreach (int p in Points(a, b, d))
+                        foreach (int p in Points(nx, ny, nz))
                         {
                             if (p == (i + 2 & 3)) { return true; }
                         }
@@ -819,7 +819,7 @@ namespace Stratum.Core
                 }
 
                 // A conductor beside it that holds power.
-                if (Conductor(n) && BlockPowered((a, b, d)))
+                if (Conductor(n) && BlockPowered((nx, ny, nz)))
                 {
                     return true;
                 }
