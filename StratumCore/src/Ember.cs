@@ -21,7 +21,7 @@ namespace Stratum.Core
         /// Tests only the chunk's west column, so a chunk is in the strip exactly when its origin
         /// is; X0 and X1 are multiples of 16, so no chunk straddles an edge.
         /// </summary>
-        public static bool InChunk(int cx) { return cx * 16 >= X0 && cx * 16 < X1; }
+        public static bool InChunk(int cx) { return cx * Chunk.Size >= X0 && cx * Chunk.Size < X1; }
         /// <summary>
         /// Clamping to ±3900 keeps the result within [56100, 63900], 100 blocks inside the bedrock
         /// edges. Example: overworld x=800 gives 60100; x=80000 clamps to 63900.
@@ -35,11 +35,11 @@ namespace Stratum.Core
         public static void Generate(Chunk ch, Noise caves, Noise detail, int seed)
         {
             var b = ch.Blocks;
-            int bx = ch.X * 16, bz = ch.Z * 16;
+            int bx = ch.X * Chunk.Size, bz = ch.Z * Chunk.Size;
             // materials: cinderstone + lava lakes. the strip's edges are sealed with bedrock.
-            for (int lz = 0; lz < 16; lz++)
+            for (int lz = 0; lz < Chunk.Size; lz++)
             {
-                for (int lx = 0; lx < 16; lx++)
+                for (int lx = 0; lx < Chunk.Size; lx++)
                 {
                     // Both outermost columns of the strip are bedrock for the full height, so
                     // caves and lava never open onto the edge.
@@ -65,7 +65,7 @@ namespace Stratum.Core
                             float dens = cav + d + dep * dep * 0.95f - 0.30f + (y < 35 ? 0.08f : 0f);
                             // Air cells at or below y31 become lava, so lava lakes fill every open
                             // space up to LavaTop.
-                            k = dens > 0 ? Blocks.Cinderstone : (y <= 31 ? Blocks.Lava : (byte)0);
+                            k = dens > 0 ? Blocks.Cinderstone : (y <= LavaTop ? Blocks.Lava : (byte)0);
                         }
                         // Index layout is x | z<<4 | y<<8: 16x16 columns with 256 entries per
                         // layer.
@@ -75,9 +75,9 @@ namespace Stratum.Core
             }
             // biomes: in ash patches, cinderstone with open air above becomes ash, two deep;
             // elsewhere the odd cavern ceiling grows a sunstone column hanging down.
-            for (int lz = 0; lz < 16; lz++)
+            for (int lz = 0; lz < Chunk.Size; lz++)
             {
-                for (int lx = 0; lx < 16; lx++)
+                for (int lx = 0; lx < Chunk.Size; lx++)
                 {
                     int ax = bx + lx, az = bz + lz;
                     // Ash patches depend only on x and z, so a column is either all ash-eligible
@@ -89,9 +89,9 @@ namespace Stratum.Core
                     {
                         int i = lx | (lz << 4) | (y << 8);
                         if (b[i] != Blocks.Cinderstone) continue;
-                        // hasfloor means the cell below is air, i.e. this block is a cavern
+                        // openBelow means the cell below is air, i.e. this block is a cavern
                         // ceiling.
-                        bool opentop = b[i + 256] == 0, hasfloor = b[i - 256] == 0;
+                        bool opentop = b[i + 256] == 0, openBelow = b[i - 256] == 0;
                         if (opentop && ashHere)
                         {
                             b[i] = Blocks.Ash;             // crust → ash soil top
@@ -99,7 +99,7 @@ namespace Stratum.Core
                             // overwrites lava, air or sunstone.
                             if (b[i - 256] == Blocks.Cinderstone) b[i - 256] = Blocks.Ash;
                         }
-                        else if (hasfloor && y > 70 && Noise.Hash01(ax, y, az, seed + 9) < 0.02f)
+                        else if (openBelow && y > 70 && Noise.Hash01(ax, y, az, seed + 9) < 0.02f)
                         { // sunstone column hanging from the ceiling, up to four long
                             // The y-s>33 bound stops a column before it reaches y33, above the
                             // lava.
@@ -124,7 +124,7 @@ namespace Stratum.Core
             {
                 // Range upper bounds appear exclusive, so x and z stay within 0..15 before the
                 // jitter.
-                int x = r.Range(0, 16), y = r.Range(31, 124), z = r.Range(0, 16);
+                int x = r.Range(0, Chunk.Size), y = r.Range(31, 124), z = r.Range(0, Chunk.Size);
                 for (int t = 0; t < 5; t++)
                 {
                     // Jitter of -1..1 per axis can push a cell out of the chunk; the bounds test
@@ -132,7 +132,7 @@ namespace Stratum.Core
                     int X = x + r.Range(-1, 2), Y = y + r.Range(-1, 2), Z = z + r.Range(-1, 2);
                     // Only cinderstone turns to ore, so clusters never replace air, lava or
                     // bedrock.
-                    if (X >= 0 && X < 16 && Z >= 0 && Z < 16 && Y >= 0 && Y < 256 && b[X | (Z << 4) | (Y << 8)] == Blocks.Cinderstone)
+                    if (X >= 0 && X < Chunk.Size && Z >= 0 && Z < Chunk.Size && Y >= 0 && Y < Chunk.Height && b[X | (Z << 4) | (Y << 8)] == Blocks.Cinderstone)
                         b[X | (Z << 4) | (Y << 8)] = Blocks.EmberOre;
                 }
             }
@@ -176,17 +176,17 @@ namespace Stratum.Core
         // which keeps intersect this chunk → write the portions that fall inside it
         static void DrawKeeps(Chunk ch, int seed)
         {
-            int bx = ch.X * 16, bz = ch.Z * 16;
+            int bx = ch.X * Chunk.Size, bz = ch.Z * Chunk.Size;
             // The range -64..+80 around the chunk covers any keep whose 60-block reach touches it,
             // with margin; extra cells are rejected by the overlap test below.
             int c0 = (int)System.Math.Floor((bx - 64) / (double)KeepCell),
                 c1 = (int)System.Math.Floor((bx + 80) / (double)KeepCell),
                 d0 = (int)System.Math.Floor((bz - 64) / (double)KeepCell),
                 d1 = (int)System.Math.Floor((bz + 80) / (double)KeepCell);
-            for (int ring = d0; ring <= d1; ring++)
+            for (int d = d0; d <= d1; d++)
                 for (int c = c0; c <= c1; c++)
                 {
-                    var (x, y, z) = KeepAt(c, ring, seed);
+                    var (x, y, z) = KeepAt(c, d, seed);
                     // Causeways reach R+46 = 59 from the centre, so 60 bounds the whole keep.
                     if (In(x - 60) && In(x + 60) && x + 60 >= bx && x - 60 <= bx + 15 && z + 60 >= bz && z - 60 <= bz + 15)
                         Keep(ch, bx, bz, x, y, z);
@@ -199,25 +199,25 @@ namespace Stratum.Core
         static void Put(Chunk ch, int bx, int bz, int x, int y, int z, byte id)
         {
             int lx = x - bx, lz = z - bz;
-            if (lx < 0 || lx >= 16 || lz < 0 || lz >= 16 || y < 0 || y >= 256) return;
+            if (lx < 0 || lx >= Chunk.Size || lz < 0 || lz >= Chunk.Size || y < 0 || y >= Chunk.Height) return;
             ch.Blocks[lx | (lz << 4) | (y << 8)] = id;
         }
         // hollow square keep with corner towers, and four causeways leading out from its sides
         static void Keep(Chunk ch, int bx, int bz, int kx, int ky, int kz)
         {
             int R = KeepR;
-            for (int z = bz; z < bz + 16; z++)
-                for (int x = bx; x < bx + 16; x++)
+            for (int z = bz; z < bz + Chunk.Size; z++)
+                for (int x = bx; x < bx + Chunk.Size; x++)
                 {
                     int dx = x - kx, dz = z - kz;
-                    // wall covers the whole 27x27 square, not just its edge; the hollow, parapet
+                    // inKeep covers the whole 27x27 square, not just its edge; the hollow, parapet
                     // and towers are cut from it below.
-                    bool wall = System.Math.Abs(dx) <= R && System.Math.Abs(dz) <= R;                  // solid keep
-                    // tower is the 3-wide cross of causeways running from the square's edge out to
+                    bool inKeep = System.Math.Abs(dx) <= R && System.Math.Abs(dz) <= R;                  // solid keep
+                    // causeway is the 3-wide cross running from the square's edge out to
                     // R+46 on each axis.
-                    bool tower = (System.Math.Abs(dx) <= 1 && System.Math.Abs(dz) > R && System.Math.Abs(dz) <= R + 46) ||
+                    bool causeway = (System.Math.Abs(dx) <= 1 && System.Math.Abs(dz) > R && System.Math.Abs(dz) <= R + 46) ||
                                  (System.Math.Abs(dz) <= 1 && System.Math.Abs(dx) > R && System.Math.Abs(dx) <= R + 46);
-                    if (wall)
+                    if (inKeep)
                     {
                         Put(ch, bx, bz, x, ky - 1, z, Blocks.CinderBricks);       // floor
                         Put(ch, bx, bz, x, ky - 2, z, Blocks.CinderBricks);       // sub-floor
@@ -242,7 +242,7 @@ namespace Stratum.Core
                         // d2 between 30 and 36 draws a ring of radius about 5.5 to 6 in the floor.
                         if (d2 >= 30 && d2 <= 36) Put(ch, bx, bz, x, ky - 1, z, Blocks.Sunstone);
                     }
-                    else if (tower)
+                    else if (causeway)
                     {
                         // a causeway at floor level
                         Put(ch, bx, bz, x, ky - 1, z, Blocks.CinderBricks);
@@ -280,9 +280,9 @@ namespace Stratum.Core
                     // The limits cap the flood at 21x21; a hole leading into open air fails here
                     // instead of scanning on.
                     if (shape.Count > 441 || (amax - amin) > 20 || (bmax - bmin) > 20) { ok = false; break; }
-                    foreach (var (dx, dz) in new[] { (1, 0), (-1, 0), (0, 1), (0, -1) })
+                    foreach (var (da, db) in new[] { (1, 0), (-1, 0), (0, 1), (0, -1) })
                     {
-                        var n = axi == 0 ? (a + dx, b + dz, c) : (a, b + dz, c + dx); if (seen.Contains(n)) continue;
+                        var n = axi == 0 ? (a + da, b + db, c) : (a, b + db, c + da); if (seen.Contains(n)) continue;
                         byte id = get(n.Item1, n.Item2, n.Item3);
                         // Obsidian bounds the flood; any other non-air block means the frame is
                         // not sealed.
@@ -387,11 +387,11 @@ namespace Stratum.Core
             {
                 // find a cavern floor with 4x4 of air above it: sweep outward in rings and
                 // upward in each column; fall back to y64.
-                int fly = -1;
+                int floorY = -1;
                 // Rings at radius 0, 2 … 10, eight sample points each; radius 0 repeats the same
                 // point eight times.
-                for (int rad = 0; rad <= 10 && fly < 0; rad += 2)
-                    for (int a = 0; a < 8 && fly < 0; a++)
+                for (int rad = 0; rad <= 10 && floorY < 0; rad += 2)
+                    for (int a = 0; a < 8 && floorY < 0; a++)
                     {
                         int cx2 = tx + (int)System.Math.Round(System.Math.Cos(a * System.Math.PI / 4) * rad);
                         int cz2 = tz + (int)System.Math.Round(System.Math.Sin(a * System.Math.PI / 4) * rad);
@@ -404,33 +404,32 @@ namespace Stratum.Core
                             for (int dx = 0; dx < 4 && air; dx++)
                                 for (int y = y0; y < y0 + 4 && air; y++)
                                     if (get(cx2 + dx, y, cz2) != Blocks.Air) air = false;
-                            if (floor && air) { fly = y0; cx = cx2; cz = cz2; break; }
+                            if (floor && air) { floorY = y0; cx = cx2; cz = cz2; break; }
                         }
                     }
                 // Fallback y64 is used with the pad below clearing space, even inside solid rock.
-                if (fly < 0) fly = 64;
-                py = fly;
+                if (floorY < 0) floorY = 64;
+                py = floorY;
             }
             else py = System.Math.Max(surfaceY + 1, 2);            // overworld: stand on the surface
             // pad: clear a 6x5 area five high and floor it, then build a 4x5 obsidian frame
             // along x with a 2x3 portal inside.
-            for (int dx = -2; dx <= 2; dx++)
-                for (int dz = -1; dz <= 4; dz++)
+            for (int dz = -2; dz <= 2; dz++)
+                for (int dx = -1; dx <= 4; dx++)
                 {
-                    // dz is applied along x and dx along z, so the pad is 6 deep along x and 5
-                    // wide along z.
-                    for (int y = py; y < py + 5; y++) set(cx + dz, y, cz + dx, Blocks.Air);
+                    // The pad is 6 deep along x and 5 wide along z.
+                    for (int y = py; y < py + 5; y++) set(cx + dx, y, cz + dz, Blocks.Air);
                     // In the sub-world the central 3-wide strip always gets obsidian, so the
                     // landing does not rest on ash or ore.
-                    if (!Blocks.Get(get(cx + dz, py - 1, cz + dx)).Solid || (toEmber && System.Math.Abs(dx) <= 1))
-                        set(cx + dz, py - 1, cz + dx, Blocks.Obsidian);
+                    if (!Blocks.Get(get(cx + dx, py - 1, cz + dz)).Solid || (toEmber && System.Math.Abs(dz) <= 1))
+                        set(cx + dx, py - 1, cz + dz, Blocks.Obsidian);
                 }
             // Frame runs along x from cx to cx+3 with sill at py-1 and lintel at py+3, giving a
             // 2x3 inside.
-            for (int dz = 0; dz < 4; dz++) { set(cx + dz, py - 1, cz, Blocks.Obsidian); set(cx + dz, py + 3, cz, Blocks.Obsidian); }
+            for (int dx = 0; dx < 4; dx++) { set(cx + dx, py - 1, cz, Blocks.Obsidian); set(cx + dx, py + 3, cz, Blocks.Obsidian); }
             for (int k = py; k < py + 3; k++) { set(cx, k, cz, Blocks.Obsidian); set(cx + 3, k, cz, Blocks.Obsidian); }
-            for (int dz = 1; dz <= 2; dz++)
-                for (int k = py; k < py + 3; k++) set(cx + dz, k, cz, Blocks.Portal);
+            for (int dx = 1; dx <= 2; dx++)
+                for (int k = py; k < py + 3; k++) set(cx + dx, k, cz, Blocks.Portal);
             // Standing spot is half a block before the frame's z face, centred on the opening.
             return (cx + 1.5f, (float)py, cz - 0.5f);
         }

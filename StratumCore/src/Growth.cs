@@ -32,7 +32,7 @@ namespace Stratum.Core {
             // Chunk set is rebuilt every step so overlapping player discs are grown only once.
             _chunks.Clear();
             foreach (var p in players) {
-                int cx = (int)Math.Floor(p.x / 16f), cz = (int)Math.Floor(p.z / 16f);
+                int cx = (int)Math.Floor(p.x / Chunk.Size), cz = (int)Math.Floor(p.z / Chunk.Size);
                 for (int dz = -Radius; dz <= Radius; dz++)
                     for (int dx = -Radius; dx <= Radius; dx++)
                         if (dx * dx + dz * dz <= Radius * Radius + 1)
@@ -41,7 +41,7 @@ namespace Stratum.Core {
             foreach (long key in _chunks) {
                 // Unpacks the key as high 32 bits for cx and low 32 bits for cz.
                 int cx = (int)(key >> 32), cz = (int)key;
-                int ox = cx * 16, oz = cz * 16;
+                int ox = cx * Chunk.Size, oz = cz * Chunk.Size;
                 if (Loaded != null && !Loaded(ox, oz)) continue;
                 for (int i = 0; i < PerChunk; i++) {
                     uint r = _rng.Next();

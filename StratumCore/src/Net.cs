@@ -247,15 +247,15 @@ public sealed class Reader
     public Stack[] Stacks()
     {
         int n = _r.ReadByte();
-        var sort = new Stack[n];
+        var slots = new Stack[n];
         for (int i = 0; i < n; i++)
         {
             string id = Str();
             int count = _r.ReadUInt16(), w = _r.ReadUInt16();
             // Item names here are not checked against Items, only for being empty.
-            sort[i] = string.IsNullOrEmpty(id) || count == 0 ? Stack.None : new Stack(id, count) { Wear = w };
+            slots[i] = string.IsNullOrEmpty(id) || count == 0 ? Stack.None : new Stack(id, count) { Wear = w };
         }
-        return sort;
+        return slots;
     }
 }
 

@@ -10,7 +10,7 @@ public sealed class Noise
     private const float F2 = 0.36602542f;
     private const float G2 = 0.21132487f;
     private const float F3 = 1f / 3f;
-    private const float G3c = 1f / 6f;
+    private const float G3 = 1f / 6f;
 
     private readonly short[] _perm = new short[512];
     private readonly short[] _perm12 = new short[512];
@@ -37,13 +37,13 @@ public sealed class Noise
         for (int i = 0; i < 512; i++)
         {
             _perm[i] = p[i & 255];
-            // Gradient index into G3, precomputed so each corner costs one lookup.
+            // Gradient index into Grad3, precomputed so each corner costs one lookup.
             _perm12[i] = (short)(_perm[i] % 12);
         }
     }
 
     // The twelve edge gradients of a cube, shared by 2D and 3D.
-    private static readonly float[] G3 =
+    private static readonly float[] Grad3 =
     {
         1,1,0, -1,1,0, 1,-1,0, -1,-1,0, 1,0,1, -1,0,1, 1,0,-1, -1,0,-1, 0,1,1, 0,-1,1, 0,1,-1, 0,-1,-1
     };
@@ -65,11 +65,11 @@ public sealed class Noise
         float r = 0.5f - x0 * x0 - y0 * y0;
         // Each corner contributes only inside radius sqrt(0.5); the falloff is raised to the
         // fourth power.
-        if (r > 0) { int g = _perm12[ii + _perm[jj]] * 3; r *= r; n += r * r * (G3[g] * x0 + G3[g + 1] * y0); }
+        if (r > 0) { int g = _perm12[ii + _perm[jj]] * 3; r *= r; n += r * r * (Grad3[g] * x0 + Grad3[g + 1] * y0); }
         float r1 = 0.5f - x1 * x1 - y1 * y1;
-        if (r1 > 0) { int g = _perm12[ii + i1 + _perm[jj + j1]] * 3; r1 *= r1; n += r1 * r1 * (G3[g] * x1 + G3[g + 1] * y1); }
+        if (r1 > 0) { int g = _perm12[ii + i1 + _perm[jj + j1]] * 3; r1 *= r1; n += r1 * r1 * (Grad3[g] * x1 + Grad3[g + 1] * y1); }
         float r2 = 0.5f - x2 * x2 - y2 * y2;
-        if (r2 > 0) { int g = _perm12[ii + 1 + _perm[jj + 1]] * 3; r2 *= r2; n += r2 * r2 * (G3[g] * x2 + G3[g + 1] * y2); }
+        if (r2 > 0) { int g = _perm12[ii + 1 + _perm[jj + 1]] * 3; r2 *= r2; n += r2 * r2 * (Grad3[g] * x2 + Grad3[g + 1] * y2); }
 
         // Scales the summed contributions to roughly [-1,1].
         return 70f * n;
@@ -80,7 +80,7 @@ public sealed class Noise
     {
         float s = (x + y + z) * F3;
         int i = FastFloor(x + s), j = FastFloor(y + s), k = FastFloor(z + s);
-        float t = (i + j + k) * G3c;
+        float t = (i + j + k) * G3;
         float x0 = x - (i - t), y0 = y - (j - t), z0 = z - (k - t);
 
         int i1, j1, k1, i2, j2, k2;
@@ -98,7 +98,7 @@ public sealed class Noise
             else              { i1=0;j1=1;k1=0;i2=1;j2=1;k2=0; }
         }
 
-        float x1 = x0 - i1 + G3c, y1 = y0 - j1 + G3c, z1 = z0 - k1 + G3c;
+        float x1 = x0 - i1 + G3, y1 = y0 - j1 + G3, z1 = z0 - k1 + G3;
         float x2 = x0 - i2 + F3, y2 = y0 - j2 + F3, z2 = z0 - k2 + F3;
         float x3 = x0 - 1 + 0.5f, y3 = y0 - 1 + 0.5f, z3 = z0 - 1 + 0.5f;
 
@@ -106,13 +106,13 @@ public sealed class Noise
         float n = 0;
 
         float a = 0.6f - x0 * x0 - y0 * y0 - z0 * z0;
-        if (a > 0) { int g = _perm12[ii + _perm[jj + _perm[kk]]] * 3; a *= a; n += a * a * (G3[g] * x0 + G3[g + 1] * y0 + G3[g + 2] * z0); }
+        if (a > 0) { int g = _perm12[ii + _perm[jj + _perm[kk]]] * 3; a *= a; n += a * a * (Grad3[g] * x0 + Grad3[g + 1] * y0 + Grad3[g + 2] * z0); }
         float b = 0.6f - x1 * x1 - y1 * y1 - z1 * z1;
-        if (b > 0) { int g = _perm12[ii + i1 + _perm[jj + j1 + _perm[kk + k1]]] * 3; b *= b; n += b * b * (G3[g] * x1 + G3[g + 1] * y1 + G3[g + 2] * z1); }
+        if (b > 0) { int g = _perm12[ii + i1 + _perm[jj + j1 + _perm[kk + k1]]] * 3; b *= b; n += b * b * (Grad3[g] * x1 + Grad3[g + 1] * y1 + Grad3[g + 2] * z1); }
         float c = 0.6f - x2 * x2 - y2 * y2 - z2 * z2;
-        if (c > 0) { int g = _perm12[ii + i2 + _perm[jj + j2 + _perm[kk + k2]]] * 3; c *= c; n += c * c * (G3[g] * x2 + G3[g + 1] * y2 + G3[g + 2] * z2); }
+        if (c > 0) { int g = _perm12[ii + i2 + _perm[jj + j2 + _perm[kk + k2]]] * 3; c *= c; n += c * c * (Grad3[g] * x2 + Grad3[g + 1] * y2 + Grad3[g + 2] * z2); }
         float d = 0.6f - x3 * x3 - y3 * y3 - z3 * z3;
-        if (d > 0) { int g = _perm12[ii + 1 + _perm[jj + 1 + _perm[kk + 1]]] * 3; d *= d; n += d * d * (G3[g] * x3 + G3[g + 1] * y3 + G3[g + 2] * z3); }
+        if (d > 0) { int g = _perm12[ii + 1 + _perm[jj + 1 + _perm[kk + 1]]] * 3; d *= d; n += d * d * (Grad3[g] * x3 + Grad3[g + 1] * y3 + Grad3[g + 2] * z3); }
 
         // The 3D contributions are scaled by 32 to reach roughly [-1,1].
         return 32f * n;

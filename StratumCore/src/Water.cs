@@ -37,7 +37,7 @@ namespace Stratum.Core {
 		static long Key(int x, int y, int z) => ((long)(x & 0x3ffffff) << 38) | ((long)(z & 0x3ffffff) << 12) | (uint)(y & 0xfff);
 
 		void Queue(int x, int y, int z) {
-			if ((uint)y >= 256) return;
+			if ((uint)y >= Chunk.Height) return;
 			var b = Blocks.Get(_get(x, y, z)); if (b.Fluid == 0) return;
 			int i = b.Fluid - 1;
 			// The set keeps a cell from being listed twice while it waits; Tick removes the key
@@ -81,7 +81,7 @@ namespace Stratum.Core {
 
 		void Update(int x, int y, int z) {
 			var b = Blocks.Get(_get(x, y, z)); int f = b.Fluid; if (f == 0) return;
-			int maxL = f == 1 ? 7 : 3; var tab = f == 1 ? Blocks.WaterAt : Blocks.LavaAt;
+			int maxL = f == 1 ? Blocks.WaterReach : Blocks.LavaReach; var tab = f == 1 ? Blocks.WaterAt : Blocks.LavaAt;
 
 			if (f == 2) {
 				// Lava touching water above or beside it hardens: a source into obsidian, flowing
