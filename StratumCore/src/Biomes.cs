@@ -109,7 +109,7 @@ public sealed class WorldGen
         int h = (int)col.Height;
         // The order of these checks matters: water, then peaks, then beach come before any climate
         // test, so a hot column below 63 is never desert.
-        if (h < 63) return col.River > 0.4f ? Biome.River : Biome.Ocean;
+        if (h < Chunk.SeaLevel) return col.River > 0.4f ? Biome.River : Biome.Ocean;
         if (h > 150) return Biome.Peaks;
         // Beaches are a thin band at 63..65 that excludes rivers and frozen coasts.
         if (h <= 65 && col.River < 0.3f && col.Temp > -0.45f) return Biome.Beach;
@@ -132,7 +132,7 @@ public sealed class WorldGen
             Ember.Generate(ch, _cave1, _cave2, Seed);
             ch.RecalcMaxY(); ch.Ready = true; return;
         }
-        int wx = ch.X * 16, wz = ch.Z * 16;
+        int wx = ch.X * Chunk.Size, wz = ch.Z * Chunk.Size;
         // The buffer is per thread, so Generate can run on several threads without sharing it.
         var cols = (_cols ?? (_cols = new Column[W * W]));
         // A 24×24 grid covers the 16×16 chunk plus a margin of 4 on each side, used for the slope
@@ -143,8 +143,8 @@ public sealed class WorldGen
         var b = ch.Blocks;
         Array.Clear(b, 0, b.Length);
         int maxY = 0;
-        for (int lz = 0; lz < 16; lz++)
-            for (int lx = 0; lx < 16; lx++)
+        for (int lz = 0; lz < Chunk.Size; lz++)
+            for (int lx = 0; lx < Chunk.Size; lx++)
             {
                 // Local (lx,lz) maps to grid (lx+M, lz+M); the same offset is used wherever cols
                 // is indexed.
@@ -152,7 +152,7 @@ public sealed class WorldGen
                 int surf = (int)col.Height;
                 if (surf > maxY) maxY = surf;
                 var biome = BiomeOf(in col);
-                ch.Biome[lx + lz * 16] = (byte)biome;
+                ch.Biome[lx + lz * Chunk.Size] = (byte)biome;
                 WriteTint(ch, lx, lz, in col, biome);
                 // Slope used for material choice (cliffs → stone)
                 float gx = cols[lx + 1 + M + (lz + M) * W].Height - cols[lx - 1 + M + (lz + M) * W].Height;
@@ -204,11 +204,11 @@ public sealed class WorldGen
                 }
                 // Water fills up to sea level 63 above any lower surface; tundra freezes only the
                 // top layer.
-                for (int y = surf + 1; y <= 63; y++)
-                    b[col_ | (y << 8)] = (y == 63 && biome == Biome.Tundra) ? Blocks.Ice : Blocks.Water;
+                for (int y = surf + 1; y <= Chunk.SeaLevel; y++)
+                    b[col_ | (y << 8)] = (y == Chunk.SeaLevel && biome == Biome.Tundra) ? Blocks.Ice : Blocks.Water;
             }
         // MaxY must be set before Caves, which sizes its noise grid from it.
-        ch.MaxY = Math.Max(maxY, 63);
+        ch.MaxY = Math.Max(maxY, Chunk.SeaLevel);
         // The order is caves, ores, trees, then flora: ores only replace stone that survived
         // carving, and flora checks for the empty block above.
         Caves(ch, cols);
@@ -240,7 +240,7 @@ public sealed class WorldGen
         r = Lerp(r, 0.38f, cold); g = Lerp(g, 0.58f, cold); bl = Lerp(bl, 0.44f, cold);
         float wet = Clamp(hu, 0, 1) * 0.35f; // humid → deeper green
         r = Lerp(r, 0.28f, wet); g = Lerp(g, 0.58f, wet); bl = Lerp(bl, 0.18f, wet);
-        int i = (x + z * 16) * 4;
+        int i = (x + z * Chunk.Size) * 4;
         ch.Tint[i] = (byte)(r * 255);
         ch.Tint[i + 1] = (byte)(g * 255);
         ch.Tint[i + 2] = (byte)(bl * 255);
@@ -251,13 +251,13 @@ public sealed class WorldGen
     /// <summary>Cheap tint+biome-only pass for chunks that already have blocks (no terrain change).</summary>
     public void TintOnly(Chunk ch)
     {
-        int wx = ch.X * 16, wz = ch.Z * 16;
-        for (int lz = 0; lz < 16; lz++)
-            for (int lx = 0; lx < 16; lx++)
+        int wx = ch.X * Chunk.Size, wz = ch.Z * Chunk.Size;
+        for (int lz = 0; lz < Chunk.Size; lz++)
+            for (int lx = 0; lx < Chunk.Size; lx++)
             {
                 var col = Sample(wx + lx, wz + lz);
                 var biome = BiomeOf(in col);
-                ch.Biome[lx + lz * 16] = (byte)biome;
+                ch.Biome[lx + lz * Chunk.Size] = (byte)biome;
                 WriteTint(ch, lx, lz, in col, biome);
             }
     }
@@ -274,7 +274,7 @@ public sealed class WorldGen
         float[] gA = _cA != null && _cA.Length >= need ? _cA : _cA = new float[need];
         float[] gB = _cB != null && _cB.Length >= need ? _cB : _cB = new float[need];
         float[] gC = _cC != null && _cC.Length >= need ? _cC : _cC = new float[need];
-        int wx = ch.X * 16, wz = ch.Z * 16;
+        int wx = ch.X * Chunk.Size, wz = ch.Z * Chunk.Size;
         for (int y = 0; y < yMax; y++)
             for (int cz = 0; cz < 5; cz++)
                 for (int cx = 0; cx < 5; cx++)
@@ -288,11 +288,10 @@ public sealed class WorldGen
                     gC[g] = ty < 70f ? _cheese.Fbm3(x / 80f, ty / 44f, tz / 80f, 2) : -1f;
                 }
         var b = ch.Blocks;
-        for (int lz = 0; lz < 16; lz++)
-            for (int lx = 0; lx < 16; lx++)
+        for (int lz = 0; lz < Chunk.Size; lz++)
+            for (int lx = 0; lx < Chunk.Size; lx++)
             {
-                // The literals 4 and 24 here equal M and W.
-                int surf = (int)cols[lx + 4 + (lz + 4) * 24].Height;
+                int surf = (int)cols[lx + M + (lz + M) * W].Height;
                 // Low columns near or under the sea keep a 6-block roof so caves do not open
                 // beneath the water.
                 int maxY = surf <= 64 ? surf - 6 : surf;
@@ -312,13 +311,13 @@ public sealed class WorldGen
                     // more common with depth.
                     if (!cave && y < 64) cave = Tri(gC, cx0, cy, cz0, fx, fy, fz) > 0.58f - (64 - y) * 0.0015f; // cheese pockets
                     if (!cave) continue;
-                    int col_ = lx | (lz << 4) | (y << 8);
-                    byte id = b[col_];
+                    int idx = lx | (lz << 4) | (y << 8);
+                    byte id = b[idx];
                     // Water and ice are never carved, so caves cannot drain the seas.
                     if (id == Blocks.Bedrock || id == Blocks.Water || id == Blocks.Ice) continue;
-                    b[col_] = 0;
+                    b[idx] = Blocks.Air;
                     // Dirt exposed near the surface becomes grass.
-                    if (y > 1 && b[col_ - (1 << 8)] == Blocks.Dirt && y >= surf - 4) b[col_ - (1 << 8)] = Blocks.Grass;
+                    if (y > 1 && b[idx - (1 << 8)] == Blocks.Dirt && y >= surf - 4) b[idx - (1 << 8)] = Blocks.Grass;
                 }
             }
     }
@@ -360,12 +359,12 @@ public sealed class WorldGen
     {
         for (int n = 0; n < count; n++)
         {
-            float x = rng.Range(0, 16), y = rng.Range(minY, maxY), z = rng.Range(0, 16);
+            float x = rng.Range(0, Chunk.Size), y = rng.Range(minY, maxY), z = rng.Range(0, Chunk.Size);
             int blob = rng.Range(size / 2, size + 1);
             for (int i = 0; i < blob; i++)
             {
                 int bx = (int)x, by = (int)y, bz = (int)z;
-                if ((uint)bx < 16 && (uint)bz < 16 && (uint)by < 256)
+                if ((uint)bx < Chunk.Size && (uint)bz < Chunk.Size && (uint)by < Chunk.Height)
                 {
                     int idx = bx | (bz << 4) | (by << 8);
                     byte c = ch.Blocks[idx];
@@ -381,10 +380,10 @@ public sealed class WorldGen
 
     private void Trees(Chunk ch, Column[] cols)
     {
-        int wx = ch.X * 16, wz = ch.Z * 16;
+        int wx = ch.X * Chunk.Size, wz = ch.Z * Chunk.Size;
         // one jittered candidate per 4×4 cell; cells in the margin let neighbours' trees overhang
-        int gx0 = (int)Math.Floor((wx - M) / 4f), gx1 = (int)Math.Floor((wx + 16 + M) / 4f);
-        int gz0 = (int)Math.Floor((wz - M) / 4f), gz1 = (int)Math.Floor((wz + 16 + M) / 4f);
+        int gx0 = (int)Math.Floor((wx - M) / 4f), gx1 = (int)Math.Floor((wx + Chunk.Size + M) / 4f);
+        int gz0 = (int)Math.Floor((wz - M) / 4f), gz1 = (int)Math.Floor((wz + Chunk.Size + M) / 4f);
         for (int gz = gz0; gz <= gz1; gz++)
             for (int gx = gx0; gx <= gx1; gx++)
             {
@@ -406,7 +405,7 @@ public sealed class WorldGen
                 // the density.
                 if ((h >> 8 & 0xFFFFu) / 65536f >= density) continue;
                 int surf = (int)col.Height;
-                if (surf <= 63 || surf > 200) continue;
+                if (surf <= Chunk.SeaLevel || surf > 200) continue;
                 // The slope test is skipped on the grid's outer ring, where there are no
                 // neighbours to read.
                 if (mx > 0 && mz > 0 && mx < W - 1 && mz < W - 1)
@@ -438,18 +437,18 @@ public sealed class WorldGen
 
     static void Put(Chunk ch, int x, int y, int z, byte id, bool force)
     {
-        if ((uint)x >= 16 || (uint)z >= 16 || (uint)y >= 256) return;
+        if ((uint)x >= Chunk.Size || (uint)z >= Chunk.Size || (uint)y >= Chunk.Height) return;
         int i = x | (z << 4) | (y << 8);
         byte e = ch.Blocks[i];
         // Water is never overwritten unless the write is forced.
-        if (force || e == 0 || (Blocks.Get(e).Replaceable && e != Blocks.Water)) ch.Blocks[i] = id;
+        if (force || e == Blocks.Air || (Blocks.Get(e).Replaceable && e != Blocks.Water)) ch.Blocks[i] = id;
         else if (Blocks.Get(e).Sway && !Blocks.Get(id).Sway) ch.Blocks[i] = id; // trunk beats leaves
     }
     static bool BaseOk(Chunk ch, int x, int y, int z, bool sand)
     {
         // Columns outside the chunk pass, so the part of a neighbour's tree that lands here is
         // still drawn.
-        if ((uint)x >= 16 || (uint)z >= 16) return true;
+        if ((uint)x >= Chunk.Size || (uint)z >= Chunk.Size) return true;
         var b = ch.Get(x, y - 1, z);
         return sand ? b == Blocks.Sand : (b == Blocks.Grass || b == Blocks.SnowyGrass || b == Blocks.Dirt);
     }
@@ -472,7 +471,7 @@ public sealed class WorldGen
         // Logs are placed after the leaves, and forced, so the trunk cuts through the canopy.
         for (int yy = y; yy < top; yy++) Put(ch, x, yy, z, log, true);
         // The grass under the trunk turns to dirt.
-        if ((uint)x < 16 && (uint)z < 16 && ch.Get(x, y - 1, z) == Blocks.Grass) ch.Set(x, y - 1, z, Blocks.Dirt);
+        if ((uint)x < Chunk.Size && (uint)z < Chunk.Size && ch.Get(x, y - 1, z) == Blocks.Grass) ch.Set(x, y - 1, z, Blocks.Dirt);
     }
 
     /// <summary>Big spreading oak: the trunk forks into several limbs, each
@@ -534,7 +533,7 @@ public sealed class WorldGen
     private static void Cactus(Chunk ch, int x, int y, int z, ref Rng rng)
     {
         // A cactus is only placed at its own column, so cacti never overhang into a neighbour.
-        if ((uint)x >= 16 || (uint)z >= 16) return;
+        if ((uint)x >= Chunk.Size || (uint)z >= Chunk.Size) return;
         if (!BaseOk(ch, x, y, z, true)) return;
         int h = rng.Range(1, 4);
         for (int i = 0; i < h; i++) Put(ch, x, y + i, z, Blocks.Cactus, false);
@@ -542,16 +541,16 @@ public sealed class WorldGen
 
     private void Flora(Chunk ch, Column[] cols)
     {
-        int wx = ch.X * 16, wz = ch.Z * 16;
-        for (int lz = 0; lz < 16; lz++)
-            for (int lx = 0; lx < 16; lx++)
+        int wx = ch.X * Chunk.Size, wz = ch.Z * Chunk.Size;
+        for (int lz = 0; lz < Chunk.Size; lz++)
+            for (int lx = 0; lx < Chunk.Size; lx++)
             {
                 int surf = (int)cols[lx + M + (lz + M) * W].Height;
                 // This guard keeps surf+1 inside the 256-block column.
-                if (surf + 1 >= 256) continue;
+                if (surf + 1 >= Chunk.Height) continue;
                 var ground = ch.Get(lx, surf, lz);
-                if (ch.Get(lx, surf + 1, lz) != 0) continue;
-                var biome = (Biome)ch.Biome[lx + lz * 16];
+                if (ch.Get(lx, surf + 1, lz) != Blocks.Air) continue;
+                var biome = (Biome)ch.Biome[lx + lz * Chunk.Size];
                 float r = Noise.Hash01(wx + lx, 3, wz + lz, Seed);
                 float area = _patch.S2((wx + lx) / 9f, (wz + lz) / 9f) * 0.5f + 0.5f;
                 byte plant = 0;
@@ -572,13 +571,13 @@ public sealed class WorldGen
                 if (ground == Blocks.Grass || ground == Blocks.Sand)
                 {
                     // Sugar cane grows at the waterline, next to water inside this chunk.
-                    if (surf == 63 && lx > 0 && lx < 15 && lz > 0 && lz < 15
+                    if (surf == Chunk.SeaLevel && lx > 0 && lx < 15 && lz > 0 && lz < 15
                         && Noise.Hash01(wx + lx, 17, wz + lz, Seed) < 0.1f
                         && (ch.Get(lx + 1, surf, lz) == Blocks.Water || ch.Get(lx - 1, surf, lz) == Blocks.Water
                          || ch.Get(lx, surf, lz + 1) == Blocks.Water || ch.Get(lx, surf, lz - 1) == Blocks.Water))
                     {
                         int hh = 1 + (int)(Noise.Hash01(wx + lx, 19, wz + lz, Seed) * 3);
-                        for (int i = 1; i <= hh && surf + i < 256; i++) ch.Set(lx, surf + i, lz, Blocks.SugarCane);
+                        for (int i = 1; i <= hh && surf + i < Chunk.Height; i++) ch.Set(lx, surf + i, lz, Blocks.SugarCane);
                         continue;
                     }
                 }

@@ -352,7 +352,7 @@ namespace Stratum.Core
                 m.Kept = true;
                 // 120 s off a 1200 s childhood, so ten feedings grow a baby up at once.
                 if (m.Baby > 0) m.Baby = Math.Max(0, m.Baby - 120); // patted along: takes a tenth off
-                else if (m.Love <= 0 && m.BreedCool <= 0) m.Love = 30;
+                else if (m.Love <= 0 && m.BreedCool <= 0) m.Love = LoveFor;
                 Sound?.Invoke(m, "eat");
                 return null;
             }
@@ -542,9 +542,9 @@ namespace Stratum.Core
                 if (ReferenceEquals(o, m) || o.Kind != m.Kind || o.Love <= 0 || o.Dead > 0 || o.Baby > 0) continue;
                 float ddx = o.X - m.X, ddz = o.Z - m.Z;
                 if (ddx * ddx + ddz * ddz > 1.6f * 1.6f) continue;
-                m.Love = o.Love = 0; m.BreedCool = o.BreedCool = 300;
+                m.Love = o.Love = 0; m.BreedCool = o.BreedCool = BreedRest;
                 var b = Spawn(m.Kind, (m.X + o.X) / 2, Math.Max(m.Y, o.Y), (m.Z + o.Z) / 2);
-                b.Baby = 1200; b.Kept = true; b.Yaw = m.Yaw;
+                b.Baby = GrowUp; b.Kept = true; b.Yaw = m.Yaw;
                 Sound?.Invoke(b, "say");
                 Born?.Invoke(b);
                 return;
@@ -950,7 +950,7 @@ namespace Stratum.Core
         private bool SkyOpen(int x, int y, int z)
         {
             // Scanned up to 256; heights below 0 start at 0.
-            for (int yy = Math.Max(y, 0); yy < 256; yy++)
+            for (int yy = Math.Max(y, 0); yy < Chunk.Height; yy++)
                 if (Blocks.Get(_get(x, yy, z)).Opaque) return false;
             return true;
         }
@@ -1144,10 +1144,10 @@ namespace Stratum.Core
             if (!SkyOpen(x, y, z) || !FarFromAll(x, y, z, players, 22)) return;
 
             // A small herd in one go, of one kind.
-            Biome cold = BiomeAt?.Invoke(x, z) ?? Biome.Plains;
+            Biome biome = BiomeAt?.Invoke(x, z) ?? Biome.Plains;
             MobKind kind;
             float roll = Rand();
-            switch (cold) {
+            switch (biome) {
                 case Biome.Taiga: case Biome.Tundra: kind = roll < 0.6f ? MobKind.Sheep : MobKind.Cow; break;
                 case Biome.Forest: case Biome.BirchWood: kind = roll<0.4f? MobKind.Pig : roll<0.7f? MobKind.Chicken : MobKind.Cow; break;
                 case Biome.Ocean: case Biome.Beach: case Biome.Desert: return;
