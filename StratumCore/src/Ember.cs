@@ -65,7 +65,7 @@ namespace Stratum.Core
                             float dens = cav + d + dep * dep * 0.95f - 0.30f + (y < 35 ? 0.08f : 0f);
                             // Air cells at or below y31 become lava, so lava lakes fill every open
                             // space up to LavaTop.
-                            k = dens > 0 ? Blocks.Cinderstone : (y <= LavaTop ? Blocks.Lava : (byte)0);
+                            k = dens > 0 ? Blocks.Cinderstone : (y <= LavaTop ? Blocks.Lava : Blocks.Air);
                         }
                         // Index layout is x | z<<4 | y<<8: 16x16 columns with 256 entries per
                         // layer.
